@@ -128,4 +128,108 @@ public class ToeAnalyzerTaskTests : IDisposable
             Row(3, 5, "200,browser,2000,44,45,46,47,48,1000,0,1000,1600,4500,20,1350,1200,1500,,,,,,,,"),
         }, rows);
     }
+
+    [Fact]
+    public void CutsRowsAtEveryForegroundSampleAndAtGaps()
+    {
+        Sample(1000, Cores(50, 1000, pid: 1, name: "a"));
+        Sample(2000, Cores(50, 1000));
+        Sample(3000, Cores(50, 1000, pid: 1, name: "a"));
+        Sample(4000, Cores(50, 1000));
+        Sample(20000, Cores(50, 1000));     // over 10 s: closes at 4 s
+        Sample(21000, Cores(50, 1000, pid: 2, name: "b"));
+        Sample(22000, Cores(50, 1000));
+        Sample(22000, Cores(50, 1000));     // 0 ms: closes at 22 s
+        Sample(23000, Cores(50, 1000, pid: 3, name: "c"));
+        Sample(24000, Cores(50, 1000));
+        Sample(40000, Cores(50, 1000));     // closes at 24 s
+        Sample(41000, Cores(50, 1000));     // skipped: no app since the gap
+
+        var rows = Run();
+
+        Assert.Equal(new[] { Row(1, 3, "1,a,2000"), Row(3, 4, "1,a,1000"), Row(21, 22, "2,b,1000"), Row(23, 24, "3,c,1000") },
+            rows.Select(row => string.Join(",", row.Split(',').Take(5))));
+    }
+
+    [Fact]
+    public void NamesMissingOrNullTakeTheFirstNameOfTheirPid()
+    {
+        Sample(1000, Cores(50, 1000, pid: 7, name: "NULL"));
+        Sample(2000, Cores(50, 1000, pid: 7, name: "editor"));
+        Sample(3000, Cores(50, 1000, pid: 7, name: "renamed"));
+        Sample(4000, Cores(50, 1000, pid: 8, name: ""));
+        Sample(5000, Cores(50, 1000));
+
+        var rows = Run();
+
+        Assert.Equal(new[] { "7,editor", "7,editor", "7,renamed", "8," }, rows.Select(row => string.Join(",", row.Split(',').Skip(2).Take(2))));
+    }
+
+    [Fact]
+    public void CoresAddTimeOnlyWhenAllReportAndBoostOnlyAboveMaxFrequency()
+    {
+        Sample(1000, Cores(50, 2000, pid: 1, name: "a"));
+        Sample(2000, Cores(50, 2000));                          // equal to the maximum: no boost
+        Sample(3000, Cores(50, 2000).Take(24).Concat(new object[] { "DX_C3_INSTFREQ", 2000 }).ToArray());  // core 3 lacks C0: nothing added
+        Sample(4000, Cores(50, 2001));                          // half the time above the maximum
+        Sample(5000, Core(0, 150, 2500, 2500, 50).Concat(Cores(50, 2500).Skip(8)).ToArray());  // core 0 boosts 1500 of 1000 ms: dropped
+
+        var rows = Run();
+
+        Assert.Equal(new[] { Row(1, 5, "1,a,3000,50,50,50,50,50,250,750,1000,1500") }, rows.Select(row => string.Join(",", row.Split(',').Take(14))));
+    }
+
+    [Fact]
+    public void EightCoresFillTheTrailingColumnsFromCores4To7()
+    {
+        Analyzer.globalData.ncores = 8;
+        for (int s = 1; s <= 3; s++)
+            Sample(1000 * s, Enumerable.Range(0, 8).SelectMany(core => Core(core, 10 * (core + 1), 2500, 2500, 40 + core))
+                .Concat(s == 1 ? new object[] { "DX_FGAPP_PID", 1, "DX_FGAPP_NAME", "a" } : new object[0]).ToArray());
+
+        var rows = Run();
+
+        Assert.Equal(new[] { Row(1, 3, "1,a,2000,40,41,42,43,47,200,600,200,600,,0,,0,0,44,45,46,47,1000,1400,1000,1400") }, rows);
+    }
+
+    [Theory]
+    [InlineData(false, 4, 2000)]
+    [InlineData(true, 0, 2000)]
+    [InlineData(true, 4, 0)]
+    public void StopsWithoutLoaderCoresOrMaxFrequency(bool enabled, int ncores, int max)
+    {
+        Sample(1000, Cores(50, 1000, pid: 1, name: "a"));
+        Sample(2000, Cores(50, 1000));
+        Analyzer.globalData.db_loader_enable = enabled;
+        Analyzer.globalData.ncores = ncores;
+        Analyzer.globalData.MaxCpuFrequency = max;
+
+        Assert.Null(Run());
+        Assert.Contains("WARNING: DB loader not enabled or invalid data", log.ToString());
+    }
+
+    [Fact]
+    public void StopsWithoutDatabaseOrSamples()
+    {
+        Assert.Null(Run());
+        Assert.Contains("WARNING: Data is not found in DB file", log.ToString());
+
+        db.Dispose();
+        File.Delete(Path.Combine(folder, "dbloader-000.db"));
+        Assert.Null(Run());
+        Assert.Contains("WARNING: DB file doesn't exist", log.ToString());
+    }
+
+    [Fact]
+    public void LeavesAReportOfTheSameNameAsItWas()
+    {
+        Sample(1000, Cores(50, 1000, pid: 1, name: "a"));
+        Sample(2000, Cores(50, 1000));
+        File.WriteAllText(report, "earlier");
+
+        Run();
+
+        Assert.Equal("earlier", File.ReadAllText(report));
+        Assert.Contains("WARNING: File already exists", log.ToString());
+    }
 }
