@@ -71,7 +71,7 @@ namespace ToeAnalyzer
                 if (current_inst_freq == prev_inst_freq)
                     f_f = 0.0;
                 else
-                    f_f = (current_inst_freq - current_avg_freq) / (current_inst_freq - prev_inst_freq);
+                    f_f = (double)(current_inst_freq - current_avg_freq) / (current_inst_freq - prev_inst_freq);
             }
 
             // Both endpoints are compared against the frequency passed in by the caller, which is

@@ -173,10 +173,11 @@ public class ToeAnalyzerTaskTests : IDisposable
         Sample(3000, Cores(50, 2000).Take(24).Concat(new object[] { "DX_C3_INSTFREQ", 2000 }).ToArray());  // core 3 lacks C0: nothing added
         Sample(4000, Cores(50, 2001));                          // half the time above the maximum
         Sample(5000, Core(0, 150, 2500, 2500, 50).Concat(Cores(50, 2500).Skip(8)).ToArray());  // core 0 boosts 1500 of 1000 ms: dropped
+        Sample(6000, Core(0, 50, 500, 1000, 50).Concat(Cores(50, 2500).Skip(8)).ToArray());   // average below both readings: core 0 boosts 4/3 of 500 ms
 
         var rows = Run();
 
-        Assert.Equal(new[] { Row(1, 5, "1,a,3000,50,50,50,50,50,250,750,1000,1500") }, rows.Select(row => string.Join(",", row.Split(',').Take(14))));
+        Assert.Equal(new[] { Row(1, 6, "1,a,4000,50,50,50,50,50,916,1250,1500,2000") }, rows.Select(row => string.Join(",", row.Split(',').Take(14))));
     }
 
     [Fact]
