@@ -660,7 +660,7 @@ namespace ToeAnalyzer
                     sb.Append((ulong)toe_dataset[ i ].s0_time + DELIMITER);
                     for (int j = 0; j < 4; j++)
                     {
-                        if (toe_dataset[ i ].core_temp_num_samples[ j ] > 0)
+                        if (j < toe_dataset[ i ].core_temp_num_samples.Length && toe_dataset[ i ].core_temp_num_samples[ j ] > 0)
                             sb.Append((toe_dataset[ i ].core_temp[ j ] / toe_dataset[ i ].core_temp_num_samples[ j ]) + DELIMITER);
                         else
                             sb.Append(DELIMITER);

@@ -193,6 +193,16 @@ public class ToeAnalyzerTaskTests : IDisposable
         Assert.Equal(new[] { Row(1, 3, "1,a,2000,40,41,42,43,47,200,600,200,600,,0,,0,0,44,45,46,47,1000,1400,1000,1400") }, rows);
     }
 
+    [Fact]
+    public void TwoCoresWriteTheRowsWithoutTemperatureOrCoreTimes()
+    {
+        Analyzer.globalData.ncores = 2;
+        Sample(1000, Cores(50, 2500, pid: 1, name: "a"));
+        Sample(2000, Cores(50, 2500));
+
+        Assert.Equal(new[] { Row(1, 2, "1,a,1000,,,,,0,,0,,0,0,,,,,,,,") }, Run());
+    }
+
     [Theory]
     [InlineData(false, 4, 2000)]
     [InlineData(true, 0, 2000)]
