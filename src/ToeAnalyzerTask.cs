@@ -220,8 +220,8 @@ namespace ToeAnalyzer
 
                             toe_dataset.Add(toe_row);
                             toe_row = new ToeDataRow(ncores);
-                            moved_toe_to_dataset = true;
                         }
+                        moved_toe_to_dataset = true;
 
                         // Without foreground-app data nothing is accumulated after a gap, until a
                         // later sample with a pid and name starts a new interval.

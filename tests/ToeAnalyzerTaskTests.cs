@@ -144,10 +144,13 @@ public class ToeAnalyzerTaskTests : IDisposable
         Sample(24000, Cores(50, 1000));
         Sample(40000, Cores(50, 1000));     // closes at 24 s
         Sample(41000, Cores(50, 1000));     // skipped: no app since the gap
+        Sample(42000, Cores(50, 1000, pid: 4, name: "d"));
+        Sample(60000, Cores(50, 1000, pid: 5, name: "e"));   // the gap isn't d's time
+        Sample(61000, Cores(50, 1000));
 
         var rows = Run();
 
-        Assert.Equal(new[] { Row(1, 3, "1,a,2000"), Row(3, 4, "1,a,1000"), Row(21, 22, "2,b,1000"), Row(23, 24, "3,c,1000") },
+        Assert.Equal(new[] { Row(1, 3, "1,a,2000"), Row(3, 4, "1,a,1000"), Row(21, 22, "2,b,1000"), Row(23, 24, "3,c,1000"), Row(60, 61, "5,e,1000") },
             rows.Select(row => string.Join(",", row.Split(',').Take(5))));
     }
 
