@@ -140,8 +140,6 @@ namespace ToeAnalyzer
                 ml.Add_GT();
                 ml.Add_ForegroundApp();
 
-                var metric_strings = ml.GetMetricStrings();
-
                 var samples = db.GetSampleData(filepath, options.Logger, ml);
                 if (samples == null || samples.Count == 0)
                 {

@@ -1,6 +1,4 @@
 using System;
-using Common;
-using AnalyzerTask;
 
 namespace ToeAnalyzer
 {
