@@ -520,7 +520,7 @@ namespace ToeAnalyzer
 
                     if (samples[ sample ].MetricsIdtoIndex.TryGetValue(MetricsMap.metrics.DX_PKG_POWER, out avg_col))
                     {
-                        toe_row.pkt_power_mw += samples[ sample ].Metrics[ avg_col ].ival;
+                        toe_row.pkg_power_mw += samples[ sample ].Metrics[ avg_col ].ival;
                         toe_row.pkg_power_samples++;
                     }
 
@@ -676,7 +676,7 @@ namespace ToeAnalyzer
                     }
 
                     if (toe_dataset[ i ].pkg_power_samples != 0)    // Avoiding divide by zero
-                        sb.Append((toe_dataset[ i ].pkt_power_mw / toe_dataset[ i ].pkg_power_samples) + DELIMITER);
+                        sb.Append((toe_dataset[ i ].pkg_power_mw / toe_dataset[ i ].pkg_power_samples) + DELIMITER);
                     else
                         sb.Append(DELIMITER);
 

@@ -26,7 +26,7 @@ namespace ToeAnalyzer
             ia_mem_reqs_sum            = 0;
             io_mem_reqs_sum            = 0;
             gt_mem_reqs_sum            = 0;
-            pkt_power_mw               = 0;
+            pkg_power_mw               = 0;
             avg_read_mem_bw_kbps       = 0;
             avg_write_mem_bw_kbps      = 0;
             gt_inst_freq_avg           = 0;
@@ -45,7 +45,7 @@ namespace ToeAnalyzer
         public ulong pid;
         public int[] core_temp;
         public int[] core_temp_num_samples;
-        public ulong pkt_power_mw;
+        public ulong pkg_power_mw;
         public ulong avg_read_mem_bw_kbps;
         public ulong avg_write_mem_bw_kbps;
         public ulong ia_mem_reqs_sum;
