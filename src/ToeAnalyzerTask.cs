@@ -159,7 +159,7 @@ namespace ToeAnalyzer
                 int sample;
                 for (sample = 0; sample < samples.Count; sample++)
                 {
-                    int indx = 0;
+                    int prev_inst_col = 0;
                     int c0_col = 0;
                     int pid_index;
                     int fgapp_index;
@@ -245,13 +245,13 @@ namespace ToeAnalyzer
                     if (sample > 0 &&
                         samples[ sample ].MetricsIdtoIndex.TryGetValue(MetricsMap.metrics.DX_C0_AVGFREQ, out avg_col) &&
                         samples[ sample ].MetricsIdtoIndex.TryGetValue(MetricsMap.metrics.DX_C0_INSTFREQ, out inst_col) &&
-                        samples[ sample - 1 ].MetricsIdtoIndex.TryGetValue(MetricsMap.metrics.DX_C0_INSTFREQ, out indx) &&
+                        samples[ sample - 1 ].MetricsIdtoIndex.TryGetValue(MetricsMap.metrics.DX_C0_INSTFREQ, out prev_inst_col) &&
                         samples[ sample ].MetricsIdtoIndex.TryGetValue(MetricsMap.metrics.DX_C0_C0, out c0_col) ||
                         moved_toe_to_dataset)
                     {
                         if (!moved_toe_to_dataset)
                         {
-                            prev_inst_freq = (int)samples[ sample - 1 ].Metrics[ indx ].ival;
+                            prev_inst_freq = (int)samples[ sample - 1 ].Metrics[ prev_inst_col ].ival;
                             current_inst_freq = (int)samples[ sample ].Metrics[ inst_col ].ival;
                             avg_freq = (int)samples[ sample ].Metrics[ avg_col ].ival;
                             core_c0[ 0 ] = (int)samples[ sample ].Metrics[ c0_col ].ival;
@@ -268,13 +268,13 @@ namespace ToeAnalyzer
                     if (sample > 0 &&
                         samples[ sample ].MetricsIdtoIndex.TryGetValue(MetricsMap.metrics.DX_C1_AVGFREQ, out avg_col) &&
                         samples[ sample ].MetricsIdtoIndex.TryGetValue(MetricsMap.metrics.DX_C1_INSTFREQ, out inst_col) &&
-                        samples[ sample - 1 ].MetricsIdtoIndex.TryGetValue(MetricsMap.metrics.DX_C1_INSTFREQ, out indx) &&
+                        samples[ sample - 1 ].MetricsIdtoIndex.TryGetValue(MetricsMap.metrics.DX_C1_INSTFREQ, out prev_inst_col) &&
                         samples[ sample ].MetricsIdtoIndex.TryGetValue(MetricsMap.metrics.DX_C1_C0, out c0_col) ||
                         moved_toe_to_dataset)
                     {
                         if (!moved_toe_to_dataset)
                         {
-                            prev_inst_freq = (int)samples[ sample - 1 ].Metrics[ indx ].ival;
+                            prev_inst_freq = (int)samples[ sample - 1 ].Metrics[ prev_inst_col ].ival;
                             current_inst_freq = (int)samples[ sample ].Metrics[ inst_col ].ival;
                             avg_freq = (int)samples[ sample ].Metrics[ avg_col ].ival;
                             core_c0[ 1 ] = (int)samples[ sample ].Metrics[ c0_col ].ival;
@@ -288,13 +288,13 @@ namespace ToeAnalyzer
                     if (sample > 0 &&
                         samples[ sample ].MetricsIdtoIndex.TryGetValue(MetricsMap.metrics.DX_C2_AVGFREQ, out avg_col) &&
                         samples[ sample ].MetricsIdtoIndex.TryGetValue(MetricsMap.metrics.DX_C2_INSTFREQ, out inst_col) &&
-                        samples[ sample - 1 ].MetricsIdtoIndex.TryGetValue(MetricsMap.metrics.DX_C2_INSTFREQ, out indx) &&
+                        samples[ sample - 1 ].MetricsIdtoIndex.TryGetValue(MetricsMap.metrics.DX_C2_INSTFREQ, out prev_inst_col) &&
                         samples[ sample ].MetricsIdtoIndex.TryGetValue(MetricsMap.metrics.DX_C2_C0, out c0_col) ||
                         moved_toe_to_dataset)
                     {
                         if (!moved_toe_to_dataset)
                         {
-                            prev_inst_freq = (int)samples[ sample - 1 ].Metrics[ indx ].ival;
+                            prev_inst_freq = (int)samples[ sample - 1 ].Metrics[ prev_inst_col ].ival;
                             current_inst_freq = (int)samples[ sample ].Metrics[ inst_col ].ival;
                             avg_freq = (int)samples[ sample ].Metrics[ avg_col ].ival;
                             core_c0[ 2 ] = (int)samples[ sample ].Metrics[ c0_col ].ival;
@@ -308,13 +308,13 @@ namespace ToeAnalyzer
                     if (sample > 0 &&
                         samples[ sample ].MetricsIdtoIndex.TryGetValue(MetricsMap.metrics.DX_C3_AVGFREQ, out avg_col) &&
                         samples[ sample ].MetricsIdtoIndex.TryGetValue(MetricsMap.metrics.DX_C3_INSTFREQ, out inst_col) &&
-                        samples[ sample - 1 ].MetricsIdtoIndex.TryGetValue(MetricsMap.metrics.DX_C3_INSTFREQ, out indx) &&
+                        samples[ sample - 1 ].MetricsIdtoIndex.TryGetValue(MetricsMap.metrics.DX_C3_INSTFREQ, out prev_inst_col) &&
                         samples[ sample ].MetricsIdtoIndex.TryGetValue(MetricsMap.metrics.DX_C3_C0, out c0_col) ||
                         moved_toe_to_dataset)
                     {
                         if (!moved_toe_to_dataset)
                         {
-                            prev_inst_freq = (int)samples[ sample - 1 ].Metrics[ indx ].ival;
+                            prev_inst_freq = (int)samples[ sample - 1 ].Metrics[ prev_inst_col ].ival;
                             current_inst_freq = (int)samples[ sample ].Metrics[ inst_col ].ival;
                             avg_freq = (int)samples[ sample ].Metrics[ avg_col ].ival;
                             core_c0[ 3 ] = (int)samples[ sample ].Metrics[ c0_col ].ival;
@@ -333,13 +333,13 @@ namespace ToeAnalyzer
                         if (sample > 0 &&
                             samples[ sample ].MetricsIdtoIndex.TryGetValue(MetricsMap.metrics.DX_C4_AVGFREQ, out avg_col) &&
                             samples[ sample ].MetricsIdtoIndex.TryGetValue(MetricsMap.metrics.DX_C4_INSTFREQ, out inst_col) &&
-                            samples[ sample - 1 ].MetricsIdtoIndex.TryGetValue(MetricsMap.metrics.DX_C4_INSTFREQ, out indx) &&
+                            samples[ sample - 1 ].MetricsIdtoIndex.TryGetValue(MetricsMap.metrics.DX_C4_INSTFREQ, out prev_inst_col) &&
                             samples[ sample ].MetricsIdtoIndex.TryGetValue(MetricsMap.metrics.DX_C4_C0, out c0_col) ||
                             moved_toe_to_dataset)
                         {
                             if (!moved_toe_to_dataset)
                             {
-                                prev_inst_freq = (int)samples[ sample - 1 ].Metrics[ indx ].ival;
+                                prev_inst_freq = (int)samples[ sample - 1 ].Metrics[ prev_inst_col ].ival;
                                 current_inst_freq = (int)samples[ sample ].Metrics[ inst_col ].ival;
                                 avg_freq = (int)samples[ sample ].Metrics[ avg_col ].ival;
                                 core_c0[ 4 ] = (int)samples[ sample ].Metrics[ c0_col ].ival;
@@ -353,13 +353,13 @@ namespace ToeAnalyzer
                         if (sample > 0 &&
                             samples[ sample ].MetricsIdtoIndex.TryGetValue(MetricsMap.metrics.DX_C5_AVGFREQ, out avg_col) &&
                             samples[ sample ].MetricsIdtoIndex.TryGetValue(MetricsMap.metrics.DX_C5_INSTFREQ, out inst_col) &&
-                            samples[ sample - 1 ].MetricsIdtoIndex.TryGetValue(MetricsMap.metrics.DX_C5_INSTFREQ, out indx) &&
+                            samples[ sample - 1 ].MetricsIdtoIndex.TryGetValue(MetricsMap.metrics.DX_C5_INSTFREQ, out prev_inst_col) &&
                             samples[ sample ].MetricsIdtoIndex.TryGetValue(MetricsMap.metrics.DX_C5_C0, out c0_col) ||
                             moved_toe_to_dataset)
                         {
                             if (!moved_toe_to_dataset)
                             {
-                                prev_inst_freq = (int)samples[ sample - 1 ].Metrics[ indx ].ival;
+                                prev_inst_freq = (int)samples[ sample - 1 ].Metrics[ prev_inst_col ].ival;
                                 current_inst_freq = (int)samples[ sample ].Metrics[ inst_col ].ival;
                                 avg_freq = (int)samples[ sample ].Metrics[ avg_col ].ival;
                                 core_c0[ 5 ] = (int)samples[ sample ].Metrics[ c0_col ].ival;
@@ -373,13 +373,13 @@ namespace ToeAnalyzer
                         if (sample > 0 &&
                             samples[ sample ].MetricsIdtoIndex.TryGetValue(MetricsMap.metrics.DX_C6_AVGFREQ, out avg_col) &&
                             samples[ sample ].MetricsIdtoIndex.TryGetValue(MetricsMap.metrics.DX_C6_INSTFREQ, out inst_col) &&
-                            samples[ sample - 1 ].MetricsIdtoIndex.TryGetValue(MetricsMap.metrics.DX_C6_INSTFREQ, out indx) &&
+                            samples[ sample - 1 ].MetricsIdtoIndex.TryGetValue(MetricsMap.metrics.DX_C6_INSTFREQ, out prev_inst_col) &&
                             samples[ sample ].MetricsIdtoIndex.TryGetValue(MetricsMap.metrics.DX_C6_C0, out c0_col) ||
                             moved_toe_to_dataset)
                         {
                             if (!moved_toe_to_dataset)
                             {
-                                prev_inst_freq = (int)samples[ sample - 1 ].Metrics[ indx ].ival;
+                                prev_inst_freq = (int)samples[ sample - 1 ].Metrics[ prev_inst_col ].ival;
                                 current_inst_freq = (int)samples[ sample ].Metrics[ inst_col ].ival;
                                 avg_freq = (int)samples[ sample ].Metrics[ avg_col ].ival;
                                 core_c0[ 6 ] = (int)samples[ sample ].Metrics[ c0_col ].ival;
@@ -393,13 +393,13 @@ namespace ToeAnalyzer
                         if (sample > 0 &&
                             samples[ sample ].MetricsIdtoIndex.TryGetValue(MetricsMap.metrics.DX_C7_AVGFREQ, out avg_col) &&
                             samples[ sample ].MetricsIdtoIndex.TryGetValue(MetricsMap.metrics.DX_C7_INSTFREQ, out inst_col) &&
-                            samples[ sample - 1 ].MetricsIdtoIndex.TryGetValue(MetricsMap.metrics.DX_C7_INSTFREQ, out indx) &&
+                            samples[ sample - 1 ].MetricsIdtoIndex.TryGetValue(MetricsMap.metrics.DX_C7_INSTFREQ, out prev_inst_col) &&
                             samples[ sample ].MetricsIdtoIndex.TryGetValue(MetricsMap.metrics.DX_C7_C0, out c0_col) ||
                             moved_toe_to_dataset)
                         {
                             if (!moved_toe_to_dataset)
                             {
-                                prev_inst_freq = (int)samples[ sample - 1 ].Metrics[ indx ].ival;
+                                prev_inst_freq = (int)samples[ sample - 1 ].Metrics[ prev_inst_col ].ival;
                                 current_inst_freq = (int)samples[ sample ].Metrics[ inst_col ].ival;
                                 avg_freq = (int)samples[ sample ].Metrics[ avg_col ].ival;
                                 core_c0[ 7 ] = (int)samples[ sample ].Metrics[ c0_col ].ival;
