@@ -700,25 +700,25 @@ namespace ToeAnalyzer
                         for (int j = 4; j < 8; j++)
                         {
                             if (toe_dataset[ i ].core_temp_num_samples[ j ] > 0)
-                                sb.Append("," + (toe_dataset[ i ].core_temp[ j ] / toe_dataset[ i ].core_temp_num_samples[ j ]));
+                                sb.Append(DELIMITER + (toe_dataset[ i ].core_temp[ j ] / toe_dataset[ i ].core_temp_num_samples[ j ]));
                             else
-                                sb.Append(",");
+                                sb.Append(DELIMITER);
                         }
 
                         // These four values are appended without the ulong cast used for cores 0
                         // and 2. They are written in the default double format and may carry
                         // fractions.
-                        sb.Append("," + toe_dataset[ i ].core_p0_ms[ 4 ]);
-                        sb.Append("," + toe_dataset[ i ].core_p0_ms[ 6 ]);
-                        sb.Append("," + toe_dataset[ i ].core_c0_ms[ 4 ]);
-                        sb.Append("," + toe_dataset[ i ].core_c0_ms[ 6 ]);
+                        sb.Append(DELIMITER + toe_dataset[ i ].core_p0_ms[ 4 ]);
+                        sb.Append(DELIMITER + toe_dataset[ i ].core_p0_ms[ 6 ]);
+                        sb.Append(DELIMITER + toe_dataset[ i ].core_c0_ms[ 4 ]);
+                        sb.Append(DELIMITER + toe_dataset[ i ].core_c0_ms[ 6 ]);
                     }
                     else
                     {
                         // Eight empty fields keep the row width equal to the header when cores 4
                         // to 7 are absent.
                         for (int j = 0; j < 8; j++)
-                            sb.Append(",");
+                            sb.Append(DELIMITER);
                     }
 
                     sw.WriteLine(sb);
