@@ -58,7 +58,7 @@ namespace ToeAnalyzer
         /// </summary>
         private double calculate_turbo_time(int current_inst_freq, int prev_inst_freq, int current_avg_freq, double elapsed_time_in_ms, double core_c0, int CpuFrequency)
         {
-            double calc_assume_freq = 0, f_f = 0;
+            double f_f = 0;
             double core_turbo_f_time = 0;
 
             // When the average frequency lies between the previous and current instantaneous
@@ -82,9 +82,7 @@ namespace ToeAnalyzer
                 core_turbo_f_time += (1 - f_f);
             // Worked number: both readings above base with f_f 0.5 gives core_turbo_f_time 1.0.
             // With core_c0 50 and 1000 ms elapsed, the result is 0.5 * 1.0 * 1000 = 500 ms.
-            calc_assume_freq = (core_c0) / 100 * core_turbo_f_time * elapsed_time_in_ms;
-
-            return calc_assume_freq;
+            return core_c0 / 100 * core_turbo_f_time * elapsed_time_in_ms;
         }
 
         /// <summary>
